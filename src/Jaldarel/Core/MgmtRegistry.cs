@@ -282,7 +282,7 @@ namespace Jaldarel.Core
         }
 
         /// <summary>Kirjutab olemasolevad võtmed nende kohale; uued võtmed lisatakse faili lõppu.</summary>
-        public static string Muuda(string text, System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, string>> muudatused)
+        public static string Muuda(string text, params System.Collections.Generic.KeyValuePair<string, string>[] muudatused)
         {
             text = text ?? "";
             var read = LoomulikudRead(text);
