@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using Jaldarel.Core;
+
+[assembly: InternalsVisibleTo("Jaldarel-paigaldaja.Tests")]
 
 namespace Jaldarel.Paigaldaja
 {
