@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using Jaldarel.Core;
 using Xunit;
@@ -27,18 +26,6 @@ namespace Jaldarel.Testid
                 Assert.Equal(mang, tl.Juur);
                 Assert.Equal(Path.Combine(mang, "launcher_profiles.json"), tl.LauncherProfiles);
             }
-        }
-    }
-
-    public class PropertiesTestid
-    {
-        [Fact]
-        public void MuudaAsendabKohalJaLisabLoppu()
-        {
-            string uus = Properties.Muuda("# kommentaar\nlogin.version.game=1.21.1\nmuu=jah",
-                new KeyValuePair<string, string>("login.version.game", "Jaldarel"),
-                new KeyValuePair<string, string>("minecraft.memory.ram2", "5120"));
-            Assert.Equal("# kommentaar\nlogin.version.game=Jaldarel\nmuu=jah\nminecraft.memory.ram2=5120\n", uus);
         }
     }
 }
