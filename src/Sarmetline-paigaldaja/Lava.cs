@@ -122,7 +122,7 @@ namespace Jaldarel.Paigaldaja
                     jargmineLook = T + 0.7;
                     viimaneLook = T + 0.28;
                 }
-                if (viimaneLook > 0 && T >= viimaneLook && T - viimaneLook < dt * 1.5)
+                if (viimaneLook > 0 && T >= viimaneLook && T - viimaneLook < dt)
                 {
                     pragu = (pragu + 1) % 10;
                     for (int i = 0; i < 3; i++)
@@ -654,7 +654,7 @@ namespace Jaldarel.Paigaldaja
         {
             Logo(g, 5, 6, false);
             // löögi järel väriseb maak
-            float sufina = (float)Math.Max(0, 1 - (T - viimaneLook) / 0.15);
+            float sufina = T < viimaneLook ? 0f : (float)Math.Max(0, 1 - (T - viimaneLook) / 0.15);
             float kohin = (float)(Math.Sin(T * 90) * 3 * sufina);
             var gol = new RectangleF(416 + kohin, 150, 128, 128);
             Joon.Rect(g, Color.FromArgb(70, 20, 30, 60), gol.X + 10, gol.Y + 12, 128, 128);

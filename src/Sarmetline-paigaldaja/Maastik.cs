@@ -49,7 +49,7 @@ namespace Jaldarel.Paigaldaja
             // järv ridadel 40–44, liivaga ümber
             for (int y = 39; y < 46; y++)
             {
-                int pool = 26 - (y - 42) * (y - 42) * 3;
+                int pool = 26 - Math.Min(4, (y - 42) * (y - 42)) * 3;
                 for (int x = 53 - pool; x <= 53 + pool; x++)
                 {
                     bool serv = y == 39 || y == 45 || Math.Abs(x - 53) >= pool - 1;

@@ -96,21 +96,21 @@ namespace Jaldarel.Paigaldaja
                         soovitus = m.Profiil;
                     }
                 }
-                pysivad.AddRange(Otsused.DraiveriProbleemid(kaardid));
+                lock (pysivad) pysivad.AddRange(Otsused.DraiveriProbleemid(kaardid));
                 if (Otsused.OnNork(maluMB))
                 {
-                    pysivad.Add(Probleem.NorkArvuti);
+                    lock (pysivad) pysivad.Add(Probleem.NorkArvuti);
                 }
                 foreach (ProtsessiInfo p in Riistvara.Protsessid())
                 {
                     if (p.Liik == ProtsessiLiik.Rtss && !Otsused.RtssSobib(Riistvara.RtssVersioon(p))
                         && !pysivad.Contains(Probleem.RtssVana))
                     {
-                        pysivad.Add(Probleem.RtssVana);
+                        lock (pysivad) pysivad.Add(Probleem.RtssVana);
                     }
                     if (p.Liik == ProtsessiLiik.GpuTweak && !pysivad.Contains(Probleem.GpuTweak))
                     {
-                        pysivad.Add(Probleem.GpuTweak);
+                        lock (pysivad) pysivad.Add(Probleem.GpuTweak);
                     }
                 }
                 logi.Info("Soovitus " + soovitus + ", hoiatused: " + string.Join(",", pysivad));
@@ -163,7 +163,8 @@ namespace Jaldarel.Paigaldaja
 
         private void UuendaHoiatusi()
         {
-            List<Probleem> h = new List<Probleem>(pysivad);
+            List<Probleem> h;
+            lock (pysivad) h = new List<Probleem>(pysivad);
             if (vabaMB < Otsused.VajalikRuumMB(lava.Valitud))
             {
                 h.Add(Probleem.VaheRuumi);
@@ -404,7 +405,7 @@ namespace Jaldarel.Paigaldaja
                     {
                         p.Tee(soov, ct);
                         kaivitaja = p.Kaivitaja;
-                        Invoke(new Action(delegate { Kaivitus.KopeeriJaOtsetee(k, s, logi); }));
+                        BeginInvoke(new Action(delegate { Kaivitus.KopeeriJaOtsetee(k, s, logi); }));
                         BeginInvoke(new Action(delegate
                         {
                             lava.Osa = 1;

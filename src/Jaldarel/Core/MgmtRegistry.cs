@@ -121,7 +121,7 @@ namespace Jaldarel.Core
             uus.Set("lastUsed", kell);
             uus.Set("lastVersionId", versiooniId);
             uus.Set("gameDir", manguKaust);
-            uus.Set("javaArgs", "-Xmx" + maluMB + "M -Xms1024M -XX:+UseG1GC -XX:MaxGCPauseMillis=50 -XX:G1HeapRegionSize=32M");
+            uus.Set("javaArgs", "-Xmx" + maluMB + "M -Xms" + Math.Min(1024, maluMB) + "M -XX:+UseG1GC -XX:MaxGCPauseMillis=50 -XX:G1HeapRegionSize=32M");
             if (!string.IsNullOrEmpty(ikoon)) uus.Set("icon", ikoon);
             profiles["jaldarel"] = uus;
             return Json.Write(juur, pretty: true, trailingNewline: true);
