@@ -110,18 +110,18 @@ namespace Jaldarel.Core
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(siht)));
             string osa = siht + ".jaldarel-osa";
-            HttpRequestMessage seis = null;
+            HttpRequestMessage paring = null;
             HttpResponseMessage vast = null;
             Stream stream = null;
             bool onSeisak = false;
             try
             {
-                seis = new HttpRequestMessage(HttpMethod.Get, url);
+                paring = new HttpRequestMessage(HttpMethod.Get, url);
 
                 using (var yliaeg = CancellationTokenSource.CreateLinkedTokenSource(ct))
                 {
                     yliaeg.CancelAfter(Seisak);
-                    vast = Oota(http.SendAsync(seis, HttpCompletionOption.ResponseHeadersRead, yliaeg.Token), ct, "päised");
+                    vast = Oota(http.SendAsync(paring, HttpCompletionOption.ResponseHeadersRead, yliaeg.Token), ct, "päised");
                 }
                 vast.EnsureSuccessStatusCode();
 
@@ -129,7 +129,7 @@ namespace Jaldarel.Core
 
                 stream = Oota(vast.Content.ReadAsStreamAsync(), ct, "vastus");
                 using (var fail = File.Create(osa))
-                using (var algval = algo == "sha256" ? (HashAlgorithm)SHA256.Create() : SHA1.Create())
+                using (var algoritm = algo == "sha256" ? (HashAlgorithm)SHA256.Create() : SHA1.Create())
                 {
                     var puhver = new byte[81920];
                     long loetud = 0;
@@ -137,12 +137,12 @@ namespace Jaldarel.Core
                     while ((n = Oota(stream.ReadAsync(puhver, 0, puhver.Length, ct), ct, "andmed")) > 0)
                     {
                         fail.Write(puhver, 0, n);
-                        algval.TransformBlock(puhver, 0, n, null, 0);
+                        algoritm.TransformBlock(puhver, 0, n, null, 0);
                         loetud += n;
                         if (edenemine != null) edenemine(loetud, tervikSuurus);
                     }
-                    algval.TransformFinalBlock(new byte[0], 0, 0);
-                    var sum = Failid.Hex(algval.Hash);
+                    algoritm.TransformFinalBlock(new byte[0], 0, 0);
+                    var sum = Failid.Hex(algoritm.Hash);
                     if (!string.Equals(sum, rasi, StringComparison.OrdinalIgnoreCase))
                     {
                         fail.Dispose();
@@ -171,19 +171,18 @@ namespace Jaldarel.Core
             {
                 if (onSeisak)
                 {
-                    var s = stream; var v = vast; var r = seis;
                     Task.Run(() =>
                     {
-                        try { s?.Dispose(); } catch (Exception) { }
-                        try { v?.Dispose(); } catch (Exception) { }
-                        try { r?.Dispose(); } catch (Exception) { }
+                        try { stream?.Dispose(); } catch (Exception) { }
+                        try { vast?.Dispose(); } catch (Exception) { }
+                        try { paring?.Dispose(); } catch (Exception) { }
                     });
                 }
                 else
                 {
                     stream?.Dispose();
                     vast?.Dispose();
-                    seis?.Dispose();
+                    paring?.Dispose();
                 }
             }
             Failid.Asenda(osa, siht);

@@ -139,8 +139,7 @@ namespace Jaldarel.Core
         /// <summary>Esimene Java 21+ kandidaat (või null)</summary>
         public static string LeiaJava21(Keskkond k, string kaivitajaJuur, Logi logi)
         {
-            var kand = Kandidaadid(k, kaivitajaJuur);
-            foreach (var x in kand)
+            foreach (var x in Kandidaadid(k, kaivitajaJuur))
             {
                 int v = Versioon(x);
                 if (logi != null) logi.Info("Java kandidaat: " + x + " -> " + v);

@@ -18,20 +18,20 @@ namespace Jaldarel.Core
                 ?? throw new InvalidOperationException("install_profile.json: data puudub");
 
             List<string> tulemus = new List<string>();
-            foreach (string votme in Votmed)
+            foreach (string voti in Votmed)
             {
-                string kammid = data.GetObject(votme)?.GetString("client");
-                if (kammid == null)
+                string artefakt = data.GetObject(voti)?.GetString("client");
+                if (artefakt == null)
                 {
                     throw new InvalidOperationException(
-                        "install_profile.json: " + votme + " puudub");
+                        "install_profile.json: " + voti + " puudub");
                 }
-                if (kammid.Length < 3 || kammid[0] != '[' || kammid[kammid.Length - 1] != ']')
+                if (artefakt.Length < 3 || artefakt[0] != '[' || artefakt[artefakt.Length - 1] != ']')
                 {
                     throw new InvalidOperationException(
-                        "install_profile.json: " + votme + " ei ole artefakt");
+                        "install_profile.json: " + voti + " ei ole artefakt");
                 }
-                tulemus.Add(MavenTee(kammid.Substring(1, kammid.Length - 2)));
+                tulemus.Add(MavenTee(artefakt.Substring(1, artefakt.Length - 2)));
             }
             return tulemus;
         }

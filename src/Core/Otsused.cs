@@ -47,12 +47,12 @@ namespace Jaldarel.Core
         /// videomäluga eraldiseisva kaardi korral.</summary>
         public static string SoovitaProfiil(long maluMB, IEnumerable<Graafika> kaardid)
         {
-            if (maluMB < 16384L) return "kerge";
+            if (maluMB < 16384L) return Profiil.Kerge;
             foreach (Graafika k in kaardid ?? new Graafika[0])
             {
-                if (OnDiskreetne(k) && k.VramMB >= 3968L) return "taeis";
+                if (OnDiskreetne(k) && k.VramMB >= 3968L) return Profiil.Taeis;
             }
-            return "kerge";
+            return Profiil.Kerge;
         }
 
         /// <summary>Teadaolevalt alla 8&nbsp;GB mäluga masin.</summary>
@@ -64,11 +64,11 @@ namespace Jaldarel.Core
         /// profiili väärtus.</summary>
         public static int MaluMB(string profiil, long maluMB, Seadistus s)
         {
-            int profiiliMalu = profiil == "taeis" ? s.MaluTaeis : s.MaluKerge;
+            int profiiliMalu = profiil == Profiil.Taeis ? s.MaluTaeis : s.MaluKerge;
             if (maluMB <= 0L) return profiiliMalu;
             if (OnNork(maluMB)) return 4096;
             long vaba = maluMB - 3072L;
-            return (int)Math.Max(4096L, Math.Min((long)profiiliMalu, vaba));
+            return (int)Math.Max(4096L, Math.Min(profiiliMalu, vaba));
         }
 
         /// <summary>Vanad Inteli ja NVIDIA OpenGL-draiverid.</summary>
@@ -106,6 +106,6 @@ namespace Jaldarel.Core
 
         /// <summary>Paigalduseks vajalik vaba ruum.</summary>
         public static long VajalikRuumMB(string profiil) =>
-            profiil == "taeis" ? 3072L : 2048L;
+            profiil == Profiil.Taeis ? 3072L : 2048L;
     }
 }

@@ -76,7 +76,7 @@ namespace Jaldarel.Core
             }
             failid.Add(new KeyValuePair<string, string>("mods/" + am.Fail, am.Sha1));
 
-            bool taeis = profiil == "taeis";
+            bool taeis = profiil == Profiil.Taeis;
 
             // vanad Sarmeti lisad, mida enam ei tohi olla
             foreach (var kv in vanad)
@@ -92,8 +92,8 @@ namespace Jaldarel.Core
                 foreach (string n in jarid())
                     if (!NimiSama(n, lf.Fail) && NimiSama(Dekodeeri(n), lf.Fail) && Failid.Sha1Klapib(Path.Combine(mods, n), lf.Sha1))
                         Kustuta(mods, n, "Eemaldan URL-kodeeritud koopia");
-                var read = jarid().Where(n => lf.TyviKlapib(n) && !NimiSama(n, lf.Fail) && !NimiSama(Dekodeeri(n), lf.Fail)).ToList();
-                if (lf.Hoia) read.AddRange(PakiJarid().Where(n => lf.TyviKlapib(n) && !NimiSama(n, lf.Fail) && !NimiSama(Dekodeeri(n), lf.Fail)));
+                var teised = jarid().Where(n => lf.TyviKlapib(n) && !NimiSama(n, lf.Fail) && !NimiSama(Dekodeeri(n), lf.Fail)).ToList();
+                if (lf.Hoia) teised.AddRange(PakiJarid().Where(n => lf.TyviKlapib(n) && !NimiSama(n, lf.Fail) && !NimiSama(Dekodeeri(n), lf.Fail)));
                 bool oma = onJaldarelFail(lf.Fail);
                 bool teises = vanad.Keys.Any(n => lf.TyviKlapib(n));
 
@@ -101,10 +101,10 @@ namespace Jaldarel.Core
                 {
                     // Kui käsitsi lisatud Sodium on olemas, jätame selle puutumata
                     // ja eemaldame üksnes oma koopia.
-                    if (read.Count > 0)
+                    if (teised.Count > 0)
                     {
-                        if (oma) Kustuta(mods, lf.Fail, "Eemaldan oma Sodiumi, sest olemas on " + read[0]);
-                        else logi.Info("Sodium on juba olemas (" + read[0] + "), oma koopiat ei lisa");
+                        if (oma) Kustuta(mods, lf.Fail, "Eemaldan oma Sodiumi, sest olemas on " + teised[0]);
+                        else logi.Info("Sodium on juba olemas (" + teised[0] + "), oma koopiat ei lisa");
                         continue;
                     }
                     if (!taeis)
@@ -117,10 +117,10 @@ namespace Jaldarel.Core
                 else if (!taeis)
                 {
                     if (oma) Kustuta(mods, lf.Fail, "Eemaldan profiili lisa");
-                    if (teises) foreach (string n in read) Kustuta(mods, n, "Eemaldan profiili lisa teise versiooni");
+                    if (teises) foreach (string n in teised) Kustuta(mods, n, "Eemaldan profiili lisa teise versiooni");
                     continue;
                 }
-                foreach (string n in read) Kustuta(mods, n, "Eemaldan teise versiooni (lukus " + lf.Fail + ")");
+                foreach (string n in teised) Kustuta(mods, n, "Eemaldan teise versiooni (lukus " + lf.Fail + ")");
                 vajalikud.Add(lf);
             }
 

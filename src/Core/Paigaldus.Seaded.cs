@@ -40,15 +40,15 @@ namespace Jaldarel.Core
             Failid.KirjutaTekst(opt, OptionsTxt.Uhenda(vanOpt, valikud));
 
             // AlexCaves' bioomide valguse värvimise välja lülitamine
-            if (soov.Profiil == "taeis")
+            if (soov.Profiil == Profiil.Taeis)
             {
                 string ac = Path.Combine(ManguKaust, "config", "alexscaves-client.toml");
-                string aeeu = File.Exists(ac) ? Failid.LoeTekst(ac) : null;
-                Failid.KirjutaTekst(ac, TomlVoti.Sea(aeeu, "visuals", "biome_ambient_light_coloring", "false"));
+                string vanaToml = File.Exists(ac) ? Failid.LoeTekst(ac) : null;
+                Failid.KirjutaTekst(ac, TomlVoti.Sea(vanaToml, "visuals", "biome_ambient_light_coloring", "false"));
             }
 
             // Distant Horizonsi seaded
-            if (soov.Profiil == "taeis") DhSeaded();
+            if (soov.Profiil == Profiil.Taeis) DhSeaded();
 
             // profiili-mark
             var mark = new ProfiiliMark { Profiil = soov.Profiil, Paigaldaja = s.PaigaldajaVersioon, Aeg = k.Kell().ToString("yyyy-MM-dd'T'HH:mm:ss"), MaluMB = soov.MaluMB, Sert = s.SertSha256, Failid = failid };
@@ -61,26 +61,26 @@ namespace Jaldarel.Core
         // (vana varundatakse); automaatne uuendamine lülitatakse välja.
         void DhSeaded()
         {
-            string aadress = DhFail;
-            string paigaldatud = File.Exists(aadress) ? Failid.LoeTekst(aadress) : null;
-            string tema = null;
-            try { using (var voog = vara.Ava("DistantHorizons.toml")) using (var r = new StreamReader(voog, Failid.Utf8)) tema = r.ReadToEnd(); }
+            string fail = DhFail;
+            string paigaldatud = File.Exists(fail) ? Failid.LoeTekst(fail) : null;
+            string mall = null;
+            try { using (var voog = vara.Ava("DistantHorizons.toml")) using (var r = new StreamReader(voog, Failid.Utf8)) mall = r.ReadToEnd(); }
             catch (Exception e) { logi.Hoiatus("Distant Horizonsi mall puudub: " + e.Message); }
             string uus = paigaldatud;
-            if (tema != null)
+            if (mall != null)
             {
-                if (paigaldatud == null || TomlVoti.Loe(paigaldatud, null, "_version") != TomlVoti.Loe(tema, null, "_version"))
+                if (paigaldatud == null || TomlVoti.Loe(paigaldatud, null, "_version") != TomlVoti.Loe(mall, null, "_version"))
                 {
-                    if (paigaldatud != null) { Failid.Varunda(aadress); logi.Info("Distant Horizonsi seadete versioon erineb, panen malli (vana: .jaldarel.bak)"); }
-                    uus = tema;
+                    if (paigaldatud != null) { Failid.Varunda(fail); logi.Info("Distant Horizonsi seadete versioon erineb, panen malli (vana: .jaldarel.bak)"); }
+                    uus = mall;
                 }
             }
             uus = TomlVoti.Sea(uus, "client.advanced.autoUpdater", "enableAutoUpdater", "false");
             uus = TomlVoti.Sea(uus, "client.advanced.autoUpdater", "enableSilentUpdates", "false");
             if (uus != paigaldatud)
             {
-                Failid.KirjutaTekst(aadress, uus);
-                logi.Info("Distant Horizonsi seaded: " + aadress);
+                Failid.KirjutaTekst(fail, uus);
+                logi.Info("Distant Horizonsi seaded: " + fail);
             }
         }
 
@@ -97,12 +97,12 @@ namespace Jaldarel.Core
             {
                 if (!soov.TLauncherKinni()) throw new PaigaldusViga("tlauncher", "TLauncher on lahti", null);
                 string props = Kaivitaja.TLauncherProps;
-                System.Text.Encoding ei;
-                string tekst = Properties.Muuda(Failid.LoeProperties(props, out ei),
+                System.Text.Encoding kodeering;
+                string tekst = Properties.Muuda(Failid.LoeProperties(props, out kodeering),
                     new KeyValuePair<string, string>("login.version.game", s.VersiooniId),
                     new KeyValuePair<string, string>("minecraft.memory.ram2", soov.MaluMB.ToString()));
                 Failid.Varunda(props);
-                Failid.KirjutaBaidid(props, ei.GetBytes(tekst));
+                Failid.KirjutaBaidid(props, kodeering.GetBytes(tekst));
                 logi.Info("TLauncheris valitud versioon " + s.VersiooniId);
             }
         }

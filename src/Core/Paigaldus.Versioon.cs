@@ -85,7 +85,7 @@ namespace Jaldarel.Core
             {
                 string vanillaJar = Path.Combine(Kaivitaja.Versioonid, s.Minecraft, s.Minecraft + ".jar");
                 if (Failid.Sha1Klapib(vanillaJar, sha)) { File.Copy(vanillaJar, jar + ".jaldarel-tmp", true); Failid.Asenda(jar + ".jaldarel-tmp", jar); }
-                else dl.Lae(new[] { client.GetString("url") }, jar, "sha1", sha, (long)((client["size"] as JsonNumber)?.AsLong ?? 0), (a, b) => Teata(Samm.Versioon, b > 0 ? (double)a / b : 0), ct);
+                else dl.Lae(new[] { client.GetString("url") }, jar, "sha1", sha, (client["size"] as JsonNumber)?.AsLong ?? 0, (a, b) => Teata(Samm.Versioon, b > 0 ? (double)a / b : 0), ct);
             }
         }
     }

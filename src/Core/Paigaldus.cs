@@ -31,7 +31,7 @@ namespace Jaldarel.Core
 
         void Teata(Samm samm, double osa) { if (Edenemine != null) Edenemine(samm, Math.Max(0, Math.Min(1, osa))); }
 
-        // ----- 1. Käivitaja -----
+        // ----- Käivitaja -----
         public void LeiaKaivitaja()
         {
             Kaivitaja = KaivitajaInfo.Leia(k);
@@ -215,14 +215,14 @@ namespace Jaldarel.Core
             var viimased = new Queue<string>();
             using (var p = new Process { StartInfo = psi })
             {
-                DataReceivedEventHandler te = (o, e) =>
+                DataReceivedEventHandler kuulaja = (o, e) =>
                 {
                     if (e.Data == null) return;
                     lock (viimased) { read++; viimased.Enqueue(e.Data); while (viimased.Count > 40) viimased.Dequeue(); }
                     Teata(Samm.NeoForge, 1 - Math.Exp(-read / 180.0));
                 };
-                p.OutputDataReceived += te;
-                p.ErrorDataReceived += te;
+                p.OutputDataReceived += kuulaja;
+                p.ErrorDataReceived += kuulaja;
                 p.Start();
                 try { if (k.LapsProtsess != null) k.LapsProtsess(p); }
                 catch (Exception e) { logi.Hoiatus("Lapsprotsess: " + e.Message); }

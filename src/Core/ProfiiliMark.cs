@@ -23,7 +23,7 @@ namespace Jaldarel.Core
             o.Set("profiil", Profiil);
             o.Set("paigaldaja", Paigaldaja ?? "");
             o.Set("aeg", Aeg ?? "");
-            o.Set("maluMB", (long)MaluMB);
+            o.Set("maluMB", MaluMB);
             if (!string.IsNullOrEmpty(Sert)) o.Set("sert", Sert);
             JsonArray a = new JsonArray();
             foreach (KeyValuePair<string, string> kv in Failid)

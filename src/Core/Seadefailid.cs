@@ -55,7 +55,7 @@ namespace Jaldarel.Core
                 bool leitud = false;
                 for (int i = algus + 1; i < lopp; i++)
                 {
-                    string t = read[i].TrimStart(new char[0]);
+                    string t = read[i].TrimStart();
                     if (t.StartsWith("#")) continue;
                     int on = t.IndexOf('=');
                     if (on <= 0 || t.Substring(0, on).Trim() != voti) continue;
@@ -86,11 +86,11 @@ namespace Jaldarel.Core
             string minu = string.IsNullOrEmpty(eelmine) ? null : eelmine.ToLowerInvariant();
             foreach (string h in hostid)
             {
-                string praeguneMajas = (hosts[h] as JsonString)?.Value?.ToLowerInvariant();
+                string praegune = (hosts[h] as JsonString)?.Value?.ToLowerInvariant();
                 // Hilisem võõras kirje jääb alles; üle kirjutatakse ainult oma eelmine kirje.
-                if (praeguneMajas != null && praeguneMajas != uus && minu != null && praeguneMajas != minu)
+                if (praegune != null && praegune != uus && minu != null && praegune != minu)
                 {
-                    teade?.Invoke("known-hosts " + h + ": jätan alles hilisema kirje " + praeguneMajas.Substring(0, Math.Min(16, praeguneMajas.Length)) + "...");
+                    teade?.Invoke("known-hosts " + h + ": jätan alles hilisema kirje " + praegune.Substring(0, Math.Min(16, praegune.Length)) + "...");
                     continue;
                 }
                 hosts.Set(h, uus);
@@ -133,7 +133,7 @@ namespace Jaldarel.Core
         /// <summary>Loeb reavahelduste säilitamisega: iga kirje on täpselt üks algsest real.</summary>
         private static System.Collections.Generic.List<string> LoomulikudRead(string text)
         {
-            var red = new System.Collections.Generic.List<string>();
+            var read = new System.Collections.Generic.List<string>();
             int i = 0;
             while (i < text.Length)
             {
@@ -141,10 +141,10 @@ namespace Jaldarel.Core
                 while (j < text.Length && text[j] != '\n' && text[j] != '\r') j++;
                 if (j < text.Length)
                     j += text[j] == '\r' && j + 1 < text.Length && text[j + 1] == '\n' ? 2 : 1;
-                red.Add(text.Substring(i, j - i));
+                read.Add(text.Substring(i, j - i));
                 i = j;
             }
-            return red;
+            return read;
         }
 
         private static string IlmaReavahetuseta(string r)
