@@ -19,7 +19,7 @@ namespace Jaldarel.Paigaldaja
         private readonly Logi logi;
         private readonly Lava lava = new Lava();
         private readonly Bitmap puhver = new Bitmap(
-            960, 600, PixelFormat.Format32bppPArgb);
+            Lava.W, Lava.H, PixelFormat.Format32bppPArgb);
         private readonly System.Windows.Forms.Timer taimer = new System.Windows.Forms.Timer { Interval = 33 };
         private readonly Stopwatch kell = Stopwatch.StartNew();
 
@@ -66,11 +66,11 @@ namespace Jaldarel.Paigaldaja
                 skaala = Math.Max(1f, g.DpiX / 96f);
             }
             // Aken jääb ekraani tööalasse sõltumata skaleerimisest.
-            Rectangle toole = Screen.FromControl(this).WorkingArea;
-            skaala = Math.Min(skaala, Math.Min((toole.Width - 40) / 960f,
-                                               (toole.Height - 60) / 600f));
+            Rectangle tooala = Screen.FromControl(this).WorkingArea;
+            skaala = Math.Min(skaala, Math.Min((tooala.Width - 40f) / Lava.W,
+                                               (tooala.Height - 60f) / Lava.H));
             skaala = Math.Max(0.6f, skaala);
-            ClientSize = new Size((int)(960f * skaala), (int)(600f * skaala));
+            ClientSize = new Size((int)(Lava.W * skaala), (int)(Lava.H * skaala));
             CenterToScreen();
             taimer.Start();
             Task.Run(delegate { Uuri(); });
@@ -86,11 +86,11 @@ namespace Jaldarel.Paigaldaja
                 logi.Info("Mälu " + maluMB + " MB, vaba ruum " + vabaMB + " MB, 64-bit "
                           + Environment.Is64BitOperatingSystem);
                 string soovitus = Otsused.SoovitaProfiil(maluMB, kaardid);
-                string kasKusimas = Path.Combine(k.AppData, s.ManguKaust, "jaldarel-paigaldaja",
+                string markFail = Path.Combine(k.AppData, s.ManguKaust, "jaldarel-paigaldaja",
                                                  "profiil.json");
-                if (File.Exists(kasKusimas))
+                if (File.Exists(markFail))
                 {
-                    ProfiiliMark m = ProfiiliMark.Parse(Failid.LoeTekst(kasKusimas));
+                    ProfiiliMark m = ProfiiliMark.Parse(Failid.LoeTekst(markFail));
                     if (m != null && m.Profiil != null)
                     {
                         soovitus = m.Profiil;
@@ -361,7 +361,7 @@ namespace Jaldarel.Paigaldaja
                     lava.Samm = Jaldarel.Core.Samm.Java;
                     lava.Vaheta(Ekraan.Too);
                 }));
-                double[] kaalud = profiil == "taeis" ? KaaludTaeis : KaaludKerge;
+                double[] kaalud = profiil == Profiil.Taeis ? KaaludTaeis : KaaludKerge;
                 int jvmMB = Otsused.MaluMB(profiil, maluMB, s);
                 PaigaldusSoov soov = PaigaldusSoov.Loo(s, profiil, jvmMB);
                 soov.TLauncherKinni = delegate
@@ -371,9 +371,9 @@ namespace Jaldarel.Paigaldaja
                         return x.Liik == ProtsessiLiik.TLauncher;
                     });
                 };
-                using (Allalaadija võrk = new Allalaadija(logi, s.PaigaldajaVersioon))
+                using (Allalaadija allalaadija = new Allalaadija(logi, s.PaigaldajaVersioon))
                 {
-                    Paigaldus p = new Paigaldus(k, s, new ManusVara(), logi, võrk);
+                    Paigaldus p = new Paigaldus(k, s, new ManusVara(), logi, allalaadija);
                     Samm viimaneSamm = (Samm)(-1);
                     Stopwatch viimaneAeg = Stopwatch.StartNew();
                     p.Edenemine += delegate(Samm samm, double osa)
@@ -435,7 +435,7 @@ namespace Jaldarel.Paigaldaja
                     }
                 }
             });
-            too.ContinueWith(delegate { return tootab = false; });
+            too.ContinueWith(delegate { tootab = false; });
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)
@@ -445,13 +445,12 @@ namespace Jaldarel.Paigaldaja
                 cts.Cancel();
             }
             taimer.Stop();
-            Task toö = too;
-            if (toö != null && !toö.IsCompleted)
+            if (too != null && !too.IsCompleted)
             {
                 logi.Info("Aken suletakse töö ajal, ootan taustatöö lõppu");
                 try
                 {
-                    toö.Wait(4000);
+                    too.Wait(4000);
                 }
                 catch (Exception) { }
             }

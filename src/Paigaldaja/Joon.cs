@@ -19,7 +19,7 @@ namespace Jaldarel.Paigaldaja
             Rect(g, Varv.Serv, r.X + o, r.Y, r.Width - 2 * o, r.Height);
             Rect(g, Varv.Serv, r.X, r.Y + o, r.Width, r.Height - 2 * o);
             var i = RectangleF.Inflate(r, -o, -o);
-            Rect(g, Varv.Suva, i.X, i.Y, i.Width, i.Height);
+            Rect(g, Varv.Paneel, i.X, i.Y, i.Width, i.Height);
             Rect(g, Color.White, i.X, i.Y, i.Width - s, s);
             Rect(g, Color.White, i.X, i.Y, s, i.Height - s);
             Rect(g, Varv.Hex("555555"), i.X + s, i.Bottom - s, i.Width - s, s);

@@ -18,21 +18,21 @@ namespace Jaldarel.Paigaldaja
             try
             {
                 string exe = s.Variant == "test" ? "Jaldarel-paigaldaja-TEST.exe" : "Jaldarel-paigaldaja.exe";
-                string paliSiht = Path.Combine(k.JaldarelLocal, exe);
+                string koopia = Path.Combine(k.JaldarelLocal, exe);
                 string algus = Application.ExecutablePath;
-                if (!string.Equals(Path.GetFullPath(algus), Path.GetFullPath(paliSiht),
+                if (!string.Equals(Path.GetFullPath(algus), Path.GetFullPath(koopia),
                                    StringComparison.OrdinalIgnoreCase))
                 {
                     Directory.CreateDirectory(k.JaldarelLocal);
-                    File.Copy(algus, paliSiht + ".jaldarel-tmp", true);
-                    Failid.Asenda(paliSiht + ".jaldarel-tmp", paliSiht);
+                    File.Copy(algus, koopia + ".jaldarel-tmp", true);
+                    Failid.Asenda(koopia + ".jaldarel-tmp", koopia);
                 }
                 string otsetee = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),
                                               s.Variant == "test" ? "Jaldarel TEST.lnk" : "Jaldarel.lnk");
                 IShellLinkW link = (IShellLinkW)new ShellLink();
-                link.SetPath(paliSiht);
+                link.SetPath(koopia);
                 link.SetWorkingDirectory(k.JaldarelLocal);
-                link.SetIconLocation(paliSiht, 0);
+                link.SetIconLocation(koopia, 0);
                 link.SetDescription("Jaldarel");
                 ((System.Runtime.InteropServices.ComTypes.IPersistFile)link).Save(otsetee, true);
                 Marshal.ReleaseComObject(link);

@@ -89,7 +89,7 @@ namespace Jaldarel.Paigaldaja
             return null;
         }
 
-        // ============== tahvel ==============
+        // ============== uuendamine ==============
 
         public void Uuenda(double dt)
         {
@@ -222,7 +222,7 @@ namespace Jaldarel.Paigaldaja
             const int sk = 8;
             for (int y = 0; y < H; y += sk)
             {
-                double t = y / 600.0;
+                double t = (double)y / H;
                 Color col = t < 0.6 ? Varv.Sega(a, b, t / 0.6) : Varv.Sega(b, c, (t - 0.6) / 0.4);
                 Joon.Rect(g, col, 0, y, W, sk);
             }
@@ -241,10 +241,10 @@ namespace Jaldarel.Paigaldaja
             for (int x = 0; x < L; x++)
                 for (int y = 0; y < H2; y++)
                 {
-                    int aukOd = 2 + ((x / 8) % 2 != 0 ? 1 : 0) + (x % 8 == 3 ? 1 : 0);
+                    int rohuSygavus = 2 + ((x / 8) % 2 != 0 ? 1 : 0) + (x % 8 == 3 ? 1 : 0);
                     Color col;
-                    if (y < aukOd) col = rnd.Next(4) == 0 ? Varv.MuruHele : Varv.Muru;
-                    else if (y == aukOd) col = Varv.Hex("4A8F2E");
+                    if (y < rohuSygavus) col = rnd.Next(4) == 0 ? Varv.MuruHele : Varv.Muru;
+                    else if (y == rohuSygavus) col = Varv.Hex("4A8F2E");
                     else col = rnd.Next(6) == 0 ? Varv.Hex("5E3E22") : rnd.Next(7) == 0 ? Varv.Hex("8B5A2B") : Varv.Muld;
                     Joon.Rect(g, col, x, y, 1, 1);
                 }
@@ -346,27 +346,27 @@ namespace Jaldarel.Paigaldaja
             Joon.Rect(g, Color.FromArgb(60, 20, 30, 60), r.X + 8, r.Y + 14 + tous, r.Width, r.Height);
             if (valitud)
             {
-                int hohe = (int)(120 + 80 * Math.Sin(T * 4));
-                for (int i = 3; i >= 1; i--) Joon.Rect(g, Varv.Alfa(Varv.Kuld, hohe / (i + 1)), r.X - i * 5, r.Y - i * 5, r.Width + i * 10, r.Height + i * 10);
+                int kuma = (int)(120 + 80 * Math.Sin(T * 4));
+                for (int i = 3; i >= 1; i--) Joon.Rect(g, Varv.Alfa(Varv.Kuld, kuma / (i + 1)), r.X - i * 5, r.Y - i * 5, r.Width + i * 10, r.Height + i * 10);
                 Joon.Rect(g, Varv.KuldHele, r.X - 4, r.Y - 4, r.Width + 8, r.Height + 8);
             }
             Joon.Raam(g, r, 14);
             // maastik
-            var lai = new RectangleF(r.X + 14, r.Y + 14, 352, 204);
-            g.DrawImage(stseen, lai, new RectangleF(0, 0, stseen.Width, stseen.Height), GraphicsUnit.Pixel);
+            var pilt = new RectangleF(r.X + 14, r.Y + 14, 352, 204);
+            g.DrawImage(stseen, pilt, new RectangleF(0, 0, stseen.Width, stseen.Height), GraphicsUnit.Pixel);
             var seis = g.Save();
-            g.SetClip(lai);
-            if (taeis) TaeisAnimatsioon(g, lai);
-            else KergeAnimatsioon(g, lai);
-            RiistvaraMark(g, new PointF(lai.Right - 8, lai.Bottom - 8), taeis);
+            g.SetClip(pilt);
+            if (taeis) TaeisAnimatsioon(g, pilt);
+            else KergeAnimatsioon(g, pilt);
+            RiistvaraMark(g, new PointF(pilt.Right - 8, pilt.Bottom - 8), taeis);
             if (!valitud)
-                Joon.Rect(g, Color.FromArgb(90, 30, 30, 40), lai.X, lai.Y, lai.Width, lai.Height);
+                Joon.Rect(g, Color.FromArgb(90, 30, 30, 40), pilt.X, pilt.Y, pilt.Width, pilt.Height);
             g.Restore(seis);
 
             // silt
-            var lab = new RectangleF(r.X + 14, lai.Bottom, lai.Width, r.Bottom - 14 - lai.Bottom);
-            Joon.Rect(g, Varv.MuldTume, lab.X, lab.Y, lab.Width, lab.Height);
-            Font.Keskel(g, silt, lab.X + lab.Width / 2, lab.Y + lab.Height / 2 - 22 + 2, 4,
+            var sildiala = new RectangleF(r.X + 14, pilt.Bottom, pilt.Width, r.Bottom - 14 - pilt.Bottom);
+            Joon.Rect(g, Varv.MuldTume, sildiala.X, sildiala.Y, sildiala.Width, sildiala.Height);
+            Font.Keskel(g, silt, sildiala.X + sildiala.Width / 2, sildiala.Y + sildiala.Height / 2 - 22 + 2, 4,
                 valitud ? Varv.KuldHele : Color.White, Varv.Hex("2E2016"));
 
             // valitud-märk
@@ -386,16 +386,16 @@ namespace Jaldarel.Paigaldaja
                     g.FillPolygon(sh, p);
                 }
             // õhupall
-            float m = sc.X + (float)(((T * 6) % 130) - 20) * 4, p0 = sc.Y + (float)(7 + Math.Sin(T * 1.1) * 1.2) * 4;
-            m = (float)Math.Round(m / 4f) * 4f; p0 = (float)Math.Round(p0 / 4f) * 4f;
+            float pallX = sc.X + (float)(((T * 6) % 130) - 20) * 4, pallY = sc.Y + (float)(7 + Math.Sin(T * 1.1) * 1.2) * 4;
+            pallX = (float)Math.Round(pallX / 4f) * 4f; pallY = (float)Math.Round(pallY / 4f) * 4f;
             for (int x = 0; x < 12; x++)
             {
                 int h = x == 0 || x == 11 ? 2 : x == 1 || x == 10 ? 4 : 5;
-                Joon.Rect(g, x / 2 % 2 == 0 ? Varv.Punane : Color.White, m + x * 4, p0 + (5 - h) * 2, 4, h * 4);
+                Joon.Rect(g, x / 2 % 2 == 0 ? Varv.Punane : Color.White, pallX + x * 4, pallY + (5 - h) * 2, 4, h * 4);
             }
-            Joon.Rect(g, Varv.Hex("6B4423"), m + 12, p0 + 24, 24, 8);
-            Joon.Rect(g, Varv.Hex("2E2016"), m + 16, p0 + 20, 4, 4);
-            Joon.Rect(g, Varv.Hex("2E2016"), m + 28, p0 + 20, 4, 4);
+            Joon.Rect(g, Varv.Hex("6B4423"), pallX + 12, pallY + 24, 24, 8);
+            Joon.Rect(g, Varv.Hex("2E2016"), pallX + 16, pallY + 20, 4, 4);
+            Joon.Rect(g, Varv.Hex("2E2016"), pallX + 28, pallY + 20, 4, 4);
             // langevad lehed
             var varv = new[] { Varv.Hex("E8892B"), Varv.Hex("F2C94C"), Varv.Hex("D9602B") };
             for (int i = 0; i < lehed.Count; i++)
@@ -439,16 +439,16 @@ namespace Jaldarel.Paigaldaja
             else
             {
                 Joon.Rect(g, Varv.Serv, x + 22, y + 6, 34, 48);
-                Joon.Rect(g, Varv.Suva, x + 26, y + 10, 26, 40);
-                Color[] tasku = { Varv.Punane, Varv.Kuld, Varv.Muru, Varv.Tsyaan, Varv.Lilla };
-                int s = (int)(T * 6);
+                Joon.Rect(g, Varv.Paneel, x + 26, y + 10, 26, 40);
+                Color[] tuled = { Varv.Punane, Varv.Kuld, Varv.Muru, Varv.Tsyaan, Varv.Lilla };
+                int vilge = (int)(T * 6);
                 for (int i = 0; i < 2; i++)
                 {
-                    var c = tasku[(s + i * 2) % tasku.Length];
+                    var c = tuled[(vilge + i * 2) % tuled.Length];
                     Joon.Rect(g, c, x + 30, y + 14 + i * 18, 18, 14);
-                    Joon.Rect(g, Varv.Suva, x + 36, y + 18 + i * 18, 6, 6);
+                    Joon.Rect(g, Varv.Paneel, x + 36, y + 18 + i * 18, 6, 6);
                 }
-                Joon.Rect(g, tasku[(s + 1) % tasku.Length], x + 26, y + 48, 26, 2);
+                Joon.Rect(g, tuled[(vilge + 1) % tuled.Length], x + 26, y + 48, 26, 2);
             }
         }
 
@@ -456,17 +456,17 @@ namespace Jaldarel.Paigaldaja
         {
             Joon.Rect(g, Color.FromArgb(60, 20, 30, 60), x + 4, y + 6, 56, 56);
             Joon.Rect(g, Color.White, x, y, 56, 56);
-            float kuklaasta = (float)Math.Abs(Math.Sin(T * 3 + x)) * -3;
+            float hype = (float)Math.Abs(Math.Sin(T * 3 + x)) * -3;
             switch (p)
             {
                 case Probleem.DraiverIntelVana:
                 case Probleem.DraiverNvidiaVana:
                     Joon.Rect(g, Varv.MuruTume, x + 6, y + 30, 38, 16);
-                    Joon.Rect(g, Varv.Suva, x + 6, y + 24, 38, 12);
+                    Joon.Rect(g, Varv.Paneel, x + 6, y + 24, 38, 12);
                     Joon.Rect(g, Varv.Kivi, x + 12, y + 26, 8, 8);
                     Joon.Rect(g, Varv.Kivi, x + 28, y + 26, 8, 8);
                     Joon.Rect(g, Varv.Kuld, x + 10, y + 46, 30, 4);
-                    Spraidid.NoolYles.Joonista(g, x + 36, y + 4 + kuklaasta, 2.5f);
+                    Spraidid.NoolYles.Joonista(g, x + 36, y + 4 + hype, 2.5f);
                     break;
                 case Probleem.NorkArvuti:
                     Joon.Rect(g, Varv.MuruTume, x + 6, y + 24, 44, 16);
@@ -474,14 +474,14 @@ namespace Jaldarel.Paigaldaja
                         Joon.Rect(g, Varv.Serv, x + 9 + i * 10, y + 27, 7, 8);
                     for (int i = 0; i < 10; i++)
                         Joon.Rect(g, Varv.Kuld, x + 7 + i * 4, y + 40, 2, 4);
-                    Spraidid.Hyyumark.Joonista(g, x + 38, y + 2 + kuklaasta, 3);
+                    Spraidid.Hyyumark.Joonista(g, x + 38, y + 2 + hype, 3);
                     break;
                 case Probleem.VaheRuumi:
                     Joon.Rect(g, Varv.Serv, x + 8, y + 14, 34, 36);
                     Joon.Rect(g, Varv.Nupp, x + 10, y + 16, 30, 32);
                     Joon.Rect(g, Varv.Kivi, x + 16, y + 22, 18, 18);
                     Joon.Rect(g, Varv.Serv, x + 23, y + 29, 4, 4);
-                    Spraidid.Hyyumark.Joonista(g, x + 38, y + 2 + kuklaasta, 3);
+                    Spraidid.Hyyumark.Joonista(g, x + 38, y + 2 + hype, 3);
                     break;
                 case Probleem.RtssVana:
                 case Probleem.GpuTweak:
@@ -490,7 +490,7 @@ namespace Jaldarel.Paigaldaja
                     Font.Joonista(g, "60", x + 11, y + 11, 2, Varv.Kuld, Varv.Serv);
                     Joon.Rect(g, Varv.Serv, x + 22, y + 40, 8, 6);
                     Joon.Rect(g, Varv.Serv, x + 14, y + 46, 24, 4);
-                    Spraidid.Rist.Joonista(g, x + 34, y + 26 + kuklaasta, 3);
+                    Spraidid.Rist.Joonista(g, x + 34, y + 26 + hype, 3);
                     break;
                 default:
                     Spraidid.Creeper.Joonista(g, x + 8, y + 8, 5);
@@ -503,28 +503,28 @@ namespace Jaldarel.Paigaldaja
         {
             Logo(g, 5, 6, false);
             var aken = new RectangleF(270, 110, 420, 270);
-            float ea = (float)(Aeg % 2.4);
+            float faas = (float)(Aeg % 2.4);
             var xNupp = new RectangleF(aken.Right - 34, aken.Y + 6, 26, 20);
-            bool klapsup = ea > 1.4f && ea < 1.8f;
-            bool onLoodud = klapsup || (int)(T * 2) % 2 == 0;
+            bool klops = faas > 1.4f && faas < 1.8f;
+            bool xPunane = klops || (int)(T * 2) % 2 == 0;
             switch (Pohjus)
             {
-                case OotaPohjus.Mang: MangAken(g, aken, onLoodud, xNupp); break;
-                case OotaPohjus.AmetlikKaivitaja: AmetlikAken(g, aken, onLoodud, xNupp); break;
-                default: KaivitajaAken(g, aken, false, onLoodud, xNupp); break;
+                case OotaPohjus.Mang: MangAken(g, aken, xPunane, xNupp); break;
+                case OotaPohjus.AmetlikKaivitaja: AmetlikAken(g, aken, xPunane, xNupp); break;
+                default: KaivitajaAken(g, aken, false, xPunane, xNupp); break;
             }
             // kursor
             var hiir0 = new PointF(aken.X + 120, aken.Bottom + 60);
             var hiir1 = new PointF(xNupp.X + 12, xNupp.Y + 10);
-            float u = Math.Min(1, ea / 1.2f);
+            float u = Math.Min(1, faas / 1.2f);
             u = u * u * (3 - 2 * u);
             var cur = new PointF(hiir0.X + (hiir1.X - hiir0.X) * u, hiir0.Y + (hiir1.Y - hiir0.Y) * u);
-            Spraidid.Kursor.Joonista(g, cur.X, cur.Y + (klapsup ? 3 : 0), klapsup ? 3.5f : 4f);
+            Spraidid.Kursor.Joonista(g, cur.X, cur.Y + (klops ? 3 : 0), klops ? 3.5f : 4f);
             // klõpsu laine
-            if (klapsup)
+            if (klops)
                 using (var k = new Pen(Varv.Alfa(Varv.Punane, 200), 4))
                 {
-                    float rr = (ea - 1.4f) * 90;
+                    float rr = (faas - 1.4f) * 90;
                     g.DrawRectangle(k, hiir1.X - rr / 2f, hiir1.Y - rr / 2f, rr, rr);
                 }
             // vilkuv raam sulgemisnupu ümber
@@ -571,17 +571,17 @@ namespace Jaldarel.Paigaldaja
 
         private void KaivitajaAken(Graphics g, RectangleF r, bool jaldarelEsile, bool xPunane, RectangleF xNupp)
         {
-            AknaRaam(g, r, xPunane, xNupp, Varv.Suva, Spraidid.Muruplokk);
+            AknaRaam(g, r, xPunane, xNupp, Varv.Paneel, Spraidid.Muruplokk);
             var ala = new RectangleF(r.X + 4, r.Y + 30, r.Width - 8, r.Height - 30 - 58);
             g.DrawImage(stTaeis, ala, new RectangleF(0, 4, 88, 43), GraphicsUnit.Pixel);
             // nupuriba
             var rb = new RectangleF(r.X + 4, r.Bottom - 58, r.Width - 8, 54);
-            Joon.Rect(g, Varv.Suva, rb.X, rb.Y, rb.Width, rb.Height);
+            Joon.Rect(g, Varv.Paneel, rb.X, rb.Y, rb.Width, rb.Height);
             var pealkiri = new RectangleF(rb.X + 12, rb.Y + 10, 190, 34);
             if (jaldarelEsile)
             {
-                int hohe = (int)(150 + 100 * Math.Sin(T * 5));
-                Joon.Rect(g, Varv.Alfa(Varv.Kuld, hohe), pealkiri.X - 6, pealkiri.Y - 6, pealkiri.Width + 12, pealkiri.Height + 12);
+                int kuma = (int)(150 + 100 * Math.Sin(T * 5));
+                Joon.Rect(g, Varv.Alfa(Varv.Kuld, kuma), pealkiri.X - 6, pealkiri.Y - 6, pealkiri.Width + 12, pealkiri.Height + 12);
             }
             Joon.Rect(g, Varv.Serv, pealkiri.X, pealkiri.Y, pealkiri.Width, pealkiri.Height);
             Joon.Rect(g, Color.White, pealkiri.X + 3, pealkiri.Y + 3, pealkiri.Width - 6, pealkiri.Height - 6);
@@ -599,25 +599,25 @@ namespace Jaldarel.Paigaldaja
         {
             var ala = AknaRaam(g, r, xPunane, xNupp, Varv.Hex("3A3A3A"), Spraidid.Muruplokk);
             g.DrawImage(stTaeis, ala, new RectangleF(4, 6, 80, 41), GraphicsUnit.Pixel);
-            float nlX = ala.X + ala.Width / 2, nlY = ala.Y + ala.Height / 2 - 10;
-            Joon.Rect(g, Color.White, nlX - 10, nlY - 2, 20, 4);
-            Joon.Rect(g, Color.White, nlX - 2, nlY - 10, 4, 20);
-            float siitaT = 30, passiit = nlX - 4.5f * siitaT;
-            float korgX = ala.Bottom - 38;
-            Joon.Rect(g, Varv.Serv, passiit - 4, korgX - 4, 9 * siitaT + 8, siitaT + 8);
+            float sihikX = ala.X + ala.Width / 2, sihikY = ala.Y + ala.Height / 2 - 10;
+            Joon.Rect(g, Color.White, sihikX - 10, sihikY - 2, 20, 4);
+            Joon.Rect(g, Color.White, sihikX - 2, sihikY - 10, 4, 20);
+            float pesa = 30, ribaX = sihikX - 4.5f * pesa;
+            float ribaY = ala.Bottom - 38;
+            Joon.Rect(g, Varv.Serv, ribaX - 4, ribaY - 4, 9 * pesa + 8, pesa + 8);
             for (int i = 0; i < 9; i++)
             {
-                Joon.Rect(g, Varv.Hex("8B8B8B"), passiit + i * siitaT + 2, korgX + 2, siitaT - 4, siitaT - 4);
-                Joon.Rect(g, Varv.Hex("5A5A5A"), passiit + i * siitaT + 2, korgX + siitaT - 6, siitaT - 4, 4);
+                Joon.Rect(g, Varv.Hex("8B8B8B"), ribaX + i * pesa + 2, ribaY + 2, pesa - 4, pesa - 4);
+                Joon.Rect(g, Varv.Hex("5A5A5A"), ribaX + i * pesa + 2, ribaY + pesa - 6, pesa - 4, 4);
             }
             // valitud pesa liigub
             int valitudPesa = (int)(T * 1.5) % 9;
-            using (var f = new Pen(Varv.KuldHele, 3)) g.DrawRectangle(f, passiit + valitudPesa * siitaT, korgX, siitaT, siitaT);
-            Spraidid.Muruplokk.Joonista(g, passiit + 5, korgX + 5, 1.25f);
-            Spraidid.Kirka.Joonista(g, passiit + siitaT + 7, korgX + 7, 1);
+            using (var f = new Pen(Varv.KuldHele, 3)) g.DrawRectangle(f, ribaX + valitudPesa * pesa, ribaY, pesa, pesa);
+            Spraidid.Muruplokk.Joonista(g, ribaX + 5, ribaY + 5, 1.25f);
+            Spraidid.Kirka.Joonista(g, ribaX + pesa + 7, ribaY + 7, 1);
             for (int i = 0; i < 10; i++) // südamed
             {
-                float x = passiit + i * 14, yP = korgX - 18;
+                float x = ribaX + i * 14, yP = ribaY - 18;
                 Joon.Rect(g, Varv.PunaneTume, x, yP + 2, 12, 8);
                 Joon.Rect(g, Varv.Punane, x + 2, yP, 3, 8);
                 Joon.Rect(g, Varv.Punane, x + 7, yP, 3, 8);
@@ -630,18 +630,18 @@ namespace Jaldarel.Paigaldaja
         private void AmetlikAken(Graphics g, RectangleF r, bool xPunane, RectangleF xNupp)
         {
             var ala = AknaRaam(g, r, xPunane, xNupp, Varv.Hex("1E1E1E"), null);
-            var korvaja = new RectangleF(ala.X, ala.Y, 64, ala.Height);
-            Joon.Rect(g, Varv.Hex("262626"), korvaja.X, korvaja.Y, korvaja.Width, korvaja.Height);
-            Spraidid.Muruplokk.Joonista(g, korvaja.X + 12, korvaja.Y + 12, 2.5f);
-            Joon.Rect(g, Varv.Muru, korvaja.X, korvaja.Y + 10, 4, 44);
+            var kylgriba = new RectangleF(ala.X, ala.Y, 64, ala.Height);
+            Joon.Rect(g, Varv.Hex("262626"), kylgriba.X, kylgriba.Y, kylgriba.Width, kylgriba.Height);
+            Spraidid.Muruplokk.Joonista(g, kylgriba.X + 12, kylgriba.Y + 12, 2.5f);
+            Joon.Rect(g, Varv.Muru, kylgriba.X, kylgriba.Y + 10, 4, 44);
             for (int i = 1; i < 4; i++)
             {
-                Joon.Rect(g, Varv.Hex("3C3C3C"), korvaja.X + 12, korvaja.Y + 12 + i * 52, 40, 40);
-                Joon.Rect(g, Varv.Hex("555555"), korvaja.X + 20, korvaja.Y + 20 + i * 52, 24, 24);
+                Joon.Rect(g, Varv.Hex("3C3C3C"), kylgriba.X + 12, kylgriba.Y + 12 + i * 52, 40, 40);
+                Joon.Rect(g, Varv.Hex("555555"), kylgriba.X + 20, kylgriba.Y + 20 + i * 52, 24, 24);
             }
-            var varjaala = new RectangleF(korvaja.Right, ala.Y, ala.Right - korvaja.Right, ala.Height - 64);
-            g.DrawImage(stKerge, varjaala, new RectangleF(0, 6, 88, 39), GraphicsUnit.Pixel);
-            var rb = new RectangleF(korvaja.Right, varjaala.Bottom, varjaala.Width, 64);
+            var pildiala = new RectangleF(kylgriba.Right, ala.Y, ala.Right - kylgriba.Right, ala.Height - 64);
+            g.DrawImage(stKerge, pildiala, new RectangleF(0, 6, 88, 39), GraphicsUnit.Pixel);
+            var rb = new RectangleF(kylgriba.Right, pildiala.Bottom, pildiala.Width, 64);
             Joon.Rect(g, Varv.Hex("2A2A2A"), rb.X, rb.Y, rb.Width, rb.Height);
             var nupp = new RectangleF(rb.X + rb.Width / 2 - 90, rb.Y + 10, 180, 44);
             Joon.KiviNupp(g, nupp, Varv.Hex("3C8527"), Varv.Hex("52A535"), Varv.Hex("27561A"), false, 3);
@@ -654,46 +654,46 @@ namespace Jaldarel.Paigaldaja
         {
             Logo(g, 5, 6, false);
             // löögi järel väriseb maak
-            float sufina = T < viimaneLook ? 0f : (float)Math.Max(0, 1 - (T - viimaneLook) / 0.15);
-            float kohin = (float)(Math.Sin(T * 90) * 3 * sufina);
-            var gol = new RectangleF(416 + kohin, 150, 128, 128);
-            Joon.Rect(g, Color.FromArgb(70, 20, 30, 60), gol.X + 10, gol.Y + 12, 128, 128);
-            Spraidid.Maak.Joonista(g, gol.X, gol.Y, 8);
-            Pragu(g, gol, pragu);
+            float varin = T < viimaneLook ? 0f : (float)Math.Max(0, 1 - (T - viimaneLook) / 0.15);
+            float nihe = (float)(Math.Sin(T * 90) * 3 * varin);
+            var maak = new RectangleF(416 + nihe, 150, 128, 128);
+            Joon.Rect(g, Color.FromArgb(70, 20, 30, 60), maak.X + 10, maak.Y + 12, 128, 128);
+            Spraidid.Maak.Joonista(g, maak.X, maak.Y, 8);
+            Pragu(g, maak, pragu);
             // kirka hoog
             double f = Math.Max(0, Math.Min(1, (T - (jargmineLook - 0.7)) / 0.7));
-            double noor = f < 0.4 ? 48 * (1 - f / 0.4 * (f / 0.4)) : 48 * Sujuv((f - 0.4) / 0.6);
-            var kele = g.Save();
-            g.TranslateTransform(gol.Right + 138, gol.Y + 134);
-            g.RotateTransform((float)noor);
+            double nurk = f < 0.4 ? 48 * (1 - f / 0.4 * (f / 0.4)) : 48 * Sujuv((f - 0.4) / 0.6);
+            var seis = g.Save();
+            g.TranslateTransform(maak.Right + 138, maak.Y + 134);
+            g.RotateTransform((float)nurk);
             g.ScaleTransform(-1, 1);
             Spraidid.Kirka.Joonista(g, -2, -129, 9);
-            g.Restore(kele);
+            g.Restore(seis);
             // edenemisriba
             var kast = new RectangleF(180, 366, 600, 32);
             Joon.Rect(g, Varv.Serv, kast.X - 4, kast.Y - 4, kast.Width + 8, kast.Height + 8);
-            Joon.Rect(g, Varv.Suva, kast.X, kast.Y, kast.Width, kast.Height);
+            Joon.Rect(g, Varv.Paneel, kast.X, kast.Y, kast.Width, kast.Height);
             float laius = (float)(kast.Width * Math.Max(0, Math.Min(1, naidatudOsa)));
             Joon.Rect(g, Varv.Kuld, kast.X, kast.Y, laius, kast.Height);
             Joon.Rect(g, Varv.KuldHele, kast.X, kast.Y, laius, 6);
             Joon.Rect(g, Varv.KuldVari, kast.X, kast.Bottom - 6, laius, 6);
             for (float jx = kast.X + 40; jx < kast.Right; jx += 40)
                 Joon.Rect(g, Color.FromArgb(90, 0, 0, 0), jx, kast.Y, 4, kast.Height);
-            string pr = ((int)Math.Round(naidatudOsa * 100)) + "%";
-            Font.Keskel(g, pr, kast.X + kast.Width / 2, kast.Y + 2, 2, Color.White, Varv.Serv);
+            string protsent = ((int)Math.Round(naidatudOsa * 100)) + "%";
+            Font.Keskel(g, protsent, kast.X + kast.Width / 2, kast.Y + 2, 2, Color.White, Varv.Serv);
             // sammude ikoonid
-            int sI = (int)Samm;
+            int aktiivne = (int)Samm;
             for (int i = 0; i < SammuIkoonid.Length; i++)
             {
                 float x = 480 + (i - 2.5f) * 100;
-                var z = SammuIkoonid[i];
-                float m = 3f;
-                float laine = i == sI ? (float)(Math.Abs(Math.Sin(T * 5)) * -8) : 0;
+                var ikoon = SammuIkoonid[i];
+                float skaala = 3f;
+                float laine = i == aktiivne ? (float)(Math.Abs(Math.Sin(T * 5)) * -8) : 0;
                 var ruut = new RectangleF(x - 32, 420, 64, 64);
                 Joon.Rect(g, Color.FromArgb(60, 20, 30, 60), ruut.X + 4, ruut.Y + 6, 64, 64);
-                Joon.Rect(g, i == sI ? Varv.KuldHele : Color.White, ruut.X, ruut.Y, 64, 64);
-                z.Joonista(g, x - z.W * m / 2, ruut.Y + 32 - z.H * m / 2 + laine, m, i > sI ? 0.35f : 1);
-                if (i < sI) Spraidid.MyntLinnuke.Joonista(g, ruut.Right - 22, ruut.Y - 10, 2);
+                Joon.Rect(g, i == aktiivne ? Varv.KuldHele : Color.White, ruut.X, ruut.Y, 64, 64);
+                ikoon.Joonista(g, x - ikoon.W * skaala / 2, ruut.Y + 32 - ikoon.H * skaala / 2 + laine, skaala, i > aktiivne ? 0.35f : 1);
+                if (i < aktiivne) Spraidid.MyntLinnuke.Joonista(g, ruut.Right - 22, ruut.Y - 10, 2);
             }
         }
 
@@ -703,10 +703,10 @@ namespace Jaldarel.Paigaldaja
         private static void Pragu(Graphics g, RectangleF r, int aste)
         {
             if (aste <= 0) return;
-            var R = new Random(1);
-            using (var trk = new SolidBrush(Color.FromArgb(150, 20, 20, 20)))
+            var juhus = new Random(1);
+            using (var pintsel = new SolidBrush(Color.FromArgb(150, 20, 20, 20)))
                 for (int i = 0; i < aste * 4; i++)
-                    g.FillRectangle(trk, r.X + R.Next(16) * 8, r.Y + R.Next(16) * 8, 8, 8);
+                    g.FillRectangle(pintsel, r.X + juhus.Next(16) * 8, r.Y + juhus.Next(16) * 8, 8, 8);
         }
 
         private void Osakesed(Graphics g)
@@ -800,10 +800,10 @@ namespace Jaldarel.Paigaldaja
             var xNupp = new RectangleF(aken.Right - 34, aken.Y + 6, 26, 20);
             KaivitajaAken(g, aken, true, false, xNupp);
             // nool
-            float np = (float)(Math.Abs(Math.Sin(T * 4)) * -10);
-            var noolN = new[] { new PointF(aken.X + 108, aken.Bottom - 58 + np), new PointF(aken.X + 88, aken.Bottom - 84 + np), new PointF(aken.X + 128, aken.Bottom - 84 + np) };
+            float hype = (float)(Math.Abs(Math.Sin(T * 4)) * -10);
+            var noolN = new[] { new PointF(aken.X + 108, aken.Bottom - 58 + hype), new PointF(aken.X + 88, aken.Bottom - 84 + hype), new PointF(aken.X + 128, aken.Bottom - 84 + hype) };
             using (var n = new SolidBrush(Varv.Punane)) g.FillPolygon(n, noolN);
-            Joon.Rect(g, Varv.Punane, aken.X + 100, aken.Bottom - 110 + np, 16, 28);
+            Joon.Rect(g, Varv.Punane, aken.X + 100, aken.Bottom - 110 + hype, 16, 28);
             Esimene(g, 286);
             Chip(g, "Mängi");
         }
@@ -821,7 +821,7 @@ namespace Jaldarel.Paigaldaja
                 if (i == akt) Joon.Rect(g, Varv.Kuld, ruut.X - 4, ruut.Y - 4, 92, 72);
                 Joon.Rect(g, Color.White, ruut.X, ruut.Y, 84, 64);
                 var ikR = new RectangleF(ruut.X + 6, ruut.Y + 6, 72, 52);
-                Joon.Rect(g, Varv.Suva, ikR.X, ikR.Y, ikR.Width, ikR.Height);
+                Joon.Rect(g, Varv.Paneel, ikR.X, ikR.Y, ikR.Width, ikR.Height);
                 PointF h;
                 switch (i)
                 {
@@ -870,7 +870,7 @@ namespace Jaldarel.Paigaldaja
         {
             var s = ChipKese;
             float r = ChipR * (1 + 0.04f * nuppHover);
-            float yol = HiirAll && Hover == "chip" ? 5 : 0;
+            float vajutus = HiirAll && Hover == "chip" ? 5 : 0;
             // punane laine iga 2,4 s järel
             double pulss = T % 2.4 / 2.4;
             if (pulss < 0.7)
@@ -883,16 +883,16 @@ namespace Jaldarel.Paigaldaja
             var seis = g.Save();
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (var vari = new SolidBrush(Varv.PunaneTume)) g.FillEllipse(vari, s.X - r, s.Y - r + 7, 2 * r, 2 * r);
-            using (var tb = new SolidBrush(Varv.Punane)) g.FillEllipse(tb, s.X - r, s.Y - r + yol, 2 * r, 2 * r);
+            using (var tb = new SolidBrush(Varv.Punane)) g.FillEllipse(tb, s.X - r, s.Y - r + vajutus, 2 * r, 2 * r);
             // pöörlevad valged sektorid
-            float kelv = (float)(T * (20 + 60 * nuppHover)) % 360;
+            float nurk = (float)(T * (20 + 60 * nuppHover)) % 360;
             using (var valge = new SolidBrush(Color.White))
-                for (int i = 0; i < 12; i++) g.FillPie(valge, s.X - r, s.Y - r + yol, 2 * r, 2 * r, kelv + i * 30, 14);
+                for (int i = 0; i < 12; i++) g.FillPie(valge, s.X - r, s.Y - r + vajutus, 2 * r, 2 * r, nurk + i * 30, 14);
             float ri = r * 0.66f;
-            using (var red = new SolidBrush(Varv.Punane)) g.FillEllipse(red, s.X - ri - 3, s.Y - ri - 3 + yol, 2 * ri + 6, 2 * ri + 6);
-            using (var ringp = new Pen(Color.FromArgb(230, 255, 255, 255), 3)) g.DrawEllipse(ringp, s.X - ri + 2, s.Y - ri + 2 + yol, 2 * ri - 4, 2 * ri - 4);
+            using (var red = new SolidBrush(Varv.Punane)) g.FillEllipse(red, s.X - ri - 3, s.Y - ri - 3 + vajutus, 2 * ri + 6, 2 * ri + 6);
+            using (var ringp = new Pen(Color.FromArgb(230, 255, 255, 255), 3)) g.DrawEllipse(ringp, s.X - ri + 2, s.Y - ri + 2 + vajutus, 2 * ri - 4, 2 * ri - 4);
             g.Restore(seis);
-            Font.Keskel(g, tekst, s.X, s.Y - 22 + yol - 2, 4, Color.White, Varv.PunaneTume, null, 3);
+            Font.Keskel(g, tekst, s.X, s.Y - 22 + vajutus - 2, 4, Color.White, Varv.PunaneTume, null, 3);
         }
 
         public static readonly RectangleF NuppRect = new RectangleF(330, 462, 300, 72);

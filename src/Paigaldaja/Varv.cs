@@ -21,7 +21,7 @@ namespace Jaldarel.Paigaldaja
         public static readonly Color MuldTume = Hex("4A3222");
         public static readonly Color Kivi = Hex("707070");
         public static readonly Color Serv = Hex("2B2B2B");
-        public static readonly Color Suva = Hex("C6C6C6");
+        public static readonly Color Paneel = Hex("C6C6C6");
         public static readonly Color Nupp = Hex("A0A0A0");
         public static readonly Color Tint = Hex("26262E");
 
