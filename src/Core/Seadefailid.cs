@@ -20,9 +20,9 @@ namespace Jaldarel.Core
                     continue;
                 }
                 if (!seeOn || t.StartsWith("#")) continue;
-                int on = t.IndexOf('=');
-                if (on <= 0 || t.Substring(0, on).Trim() != voti) continue;
-                string v = t.Substring(on + 1);
+                int vordus = t.IndexOf('=');
+                if (vordus <= 0 || t.Substring(0, vordus).Trim() != voti) continue;
+                string v = t.Substring(vordus + 1);
                 int hash = v.IndexOf('#');
                 if (hash >= 0 && v.IndexOf('"') < 0) v = v.Substring(0, hash);
                 return v.Trim();
@@ -57,8 +57,8 @@ namespace Jaldarel.Core
                 {
                     string t = read[i].TrimStart();
                     if (t.StartsWith("#")) continue;
-                    int on = t.IndexOf('=');
-                    if (on <= 0 || t.Substring(0, on).Trim() != voti) continue;
+                    int vordus = t.IndexOf('=');
+                    if (vordus <= 0 || t.Substring(0, vordus).Trim() != voti) continue;
                     string laht = read[i].Substring(0, read[i].Length - t.Length);
                     read[i] = laht + voti + " = " + vaartus;
                     leitud = true;
